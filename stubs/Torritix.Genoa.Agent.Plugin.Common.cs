@@ -28,9 +28,15 @@ namespace Torritix.Genoa.Agent.Plugin.Common.PathIntegrity
 		// A file plays the registry key that asks for the check on the next start.
 		static readonly string sanityCheckKey = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "SanityCheckRequired");
 
-		public static bool IsSanityCheckRequired() => File.Exists(sanityCheckKey);
+		public static bool IsSanityCheckRequired()
+		{
+			return File.Exists(sanityCheckKey);
+		}
 
-		public static void CleanupSanityCheckRegistryKey() => File.Delete(sanityCheckKey);
+		public static void CleanupSanityCheckRegistryKey()
+		{
+			File.Delete(sanityCheckKey);
+		}
 
 		public static PathSymlinkJunctionReturn ValidateCorrectPathSymlinkJunction(string path, bool softValidation)
 		{
