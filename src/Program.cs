@@ -99,7 +99,7 @@ namespace Torritix.Insights.Agent
 				UserProcess.ForceTerminatingUserProcess();
 
 				agent = new Torritix.Client.Framework.Agent.Agent(config);
-				agent.RegisterForEvent("{C6A8D545-C650-4833-AEE1-354CD8F89116}", (OnShutdownEvent));
+				agent.RegisterForEvent("{C6A8D545-C650-4833-AEE1-354CD8F89116}", OnShutdownEvent);
 				// Blocks until the host stops; Dispose runs only after that and is skipped if
 				// RunAndBlock throws.
 				agent.RunAndBlock();
